@@ -14,7 +14,7 @@ using PixelFormat = System.Windows.Media.PixelFormat;
 
 namespace Rendario.Common.Pyramid
 {
-	internal class PyramidTile
+	public class PyramidTile
 	{
 		private static readonly ImageAttributes DrawAttributes;
 		private readonly List<PyramidTile> children = new List<PyramidTile>();

@@ -15,6 +15,7 @@ namespace Rendario.Common.Pyramid
 	using Rendario.Types;
 	using Rendario.Logging;
 	using Rendario.Common.Cache;
+	using BitmapCache = Rendario.Common.Cache.BitmapCache;
 	using System.Xml.Schema;
 	using System.ComponentModel;
 	using PixelFormat = System.Drawing.Imaging.PixelFormat;

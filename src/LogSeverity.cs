@@ -1,0 +1,7 @@
+namespace Rendario.Logging
+{
+	public enum LogSeverity
+	{
+		notification
+	}
+}
