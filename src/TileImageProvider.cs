@@ -820,17 +820,17 @@ namespace Rendario.Common.Pyramid
 
 		public void Dispose()
 		{
+			if (quitWorkerThreads != null)
+			{
+				// The thread is signalled and joined before the cache is disposed, so no load
+				// still running touches the disposed cache.
+				quitWorkerThreads.Set();
+				imageLoadThread.Join();
+			}
+
 			if (this.privateCache)
 			{
 				this.imageCache.Dispose();
-			}
-
-			if (quitWorkerThreads != null)
-			{
-				// The thread is signalled and joined only after the cache has been disposed, so a
-				// load still running may touch the disposed cache.
-				quitWorkerThreads.Set();
-				imageLoadThread.Join();
 			}
 		}
 
