@@ -555,11 +555,14 @@ namespace Rendario.Common.Pyramid
 			lock (this.imageCache)
 			{
 				List<string> deleteList = new List<string>();
+				string locationPrefix = this.fileSystemLocation.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 				foreach (string filename in this.imageCache.Keys)
 				{
 					// Only cache entries under this provider's location are removed, because the
-					// cache may be shared with other providers.
-					if (filename.StartsWith(this.fileSystemLocation))
+					// cache may be shared with other providers. The location must be followed by a
+					// separator, so a provider at "tiles" keeps the entries of one at "tiles2".
+					if (filename.StartsWith(locationPrefix) && filename.Length > locationPrefix.Length &&
+						(filename[locationPrefix.Length] == Path.DirectorySeparatorChar || filename[locationPrefix.Length] == Path.AltDirectorySeparatorChar))
 					{
 						deleteList.Add(filename);
 					}
