@@ -352,8 +352,8 @@ namespace Rendario.Common.Pyramid
 		} // DrawBitmapSource
 
 		/// <summary>
-		/// Leaves are rebuilt first, then each parent on the way back up. A parent composes from
-		/// children that are already current, so this order must be kept.
+		/// The tiles just above maxLevel are rebuilt first, then each parent on the way up. A
+		/// parent composes from children that are already current, so this order must be kept.
 		/// </summary>
 		public void RenewImage(Rectangle destRect, int maxLevel)
 		{
@@ -362,8 +362,8 @@ namespace Rendario.Common.Pyramid
 
 			if (imageRegion.IntersectsWith(destRect))
 			{
-				// At maxLevel there are no children to recurse into. The leaf still calls
-				// DrawFromChildTiles.
+				// The tiles at maxLevel are the source and are kept as they are; only coarser
+				// tiles are recomposed from their children.
 				if (level < maxLevel)
 				{
 					foreach (PyramidTile child in children)
