@@ -114,6 +114,7 @@ namespace Rendario.Common.Pyramid
 			imageRegion.Width = Convert.ToInt32(imageRegion.Width / scaleFactor);
 			imageRegion.Height = Convert.ToInt32(imageRegion.Height / scaleFactor);
 
+			drawMatrix.Dispose();
 			drawMatrix = new Matrix();
 			drawMatrix.Scale(scaleFactor, scaleFactor);
 			drawMatrix.Translate(-imageRegion.X, -imageRegion.Y, MatrixOrder.Prepend);
@@ -373,8 +374,6 @@ namespace Rendario.Common.Pyramid
 
 					DrawFromChildTiles(destRect);
 				}
-				else
-					DrawFromChildTiles(destRect);
 			} // if
 		} // RenewImage
 
@@ -643,6 +642,7 @@ namespace Rendario.Common.Pyramid
 					};
 
 				matrix.TransformPoints(tileActualScreenPoints);
+				matrix.Dispose();
 
 				PointF[] visibleScreenPoints = new PointF[4];
 				visibleScreenPoints[0] = new PointF((float)gfx.VisibleClipBounds.X, (float)gfx.VisibleClipBounds.Y);
@@ -766,6 +766,7 @@ namespace Rendario.Common.Pyramid
 				new PointF(intersection.X, intersection.Bottom)
 			};
 			matrix.TransformPoints(drawingPoints);
+			matrix.Dispose();
 
 			if (imageAttributes != null)
 				gfx.DrawImage(image, drawingPoints, intersectionPreTransformed, GraphicsUnit.Pixel, imageAttributes);
