@@ -187,8 +187,6 @@ namespace Rendario.Common.Pyramid
 			Rectangle destRect = new Rectangle(destRectConv[0].X, destRectConv[0].Y,
 							destRectConv[1].X - destRectConv[0].X, destRectConv[1].Y - destRectConv[0].Y);
 
-			Rectangle imageTileRect = new Rectangle(0, 0, tileSize.Width, tileSize.Height);
-
 			// Each child is downscaled into a cell of tileSize/step pixels. With step 2 and
 			// 256-pixel tiles, each child fills a 128x128 quarter.
 			int childWidth = tileSize.Width / pyramidStep;
@@ -600,17 +598,15 @@ namespace Rendario.Common.Pyramid
 					List<Rectangle> regionsNotPainted,
 					bool enableLoResFallback)
 		{
-			int level2 = optimalLevel;
-			Rectangle sourceRect = srcRect;
 			// The three points are GDI+'s destination parallelogram: upper-left, upper-right and
 			// lower-left.
 			PointF[] pts = new PointF[3]
 			{
-				new PointF((float)destRect.X, (float)destRect.Y),
-				new PointF((float)(destRect.X + destRect.Width), (float)destRect.Y),
-				new PointF((float)destRect.X, (float)(destRect.Y + destRect.Height))
+				new PointF(destRect.X, destRect.Y),
+				new PointF(destRect.X + destRect.Width, destRect.Y),
+				new PointF(destRect.X, destRect.Y + destRect.Height)
 			};
-			return Paint(level2, sourceRect, pts, gfx, imageAttributes, regionsNotPainted, enableLoResFallback);
+			return Paint(optimalLevel, srcRect, pts, gfx, imageAttributes, regionsNotPainted, enableLoResFallback);
 		} // Paint
 
 		public bool Paint(int optimalLevel, Rectangle srcRect, PointF[] destPoints,
@@ -619,7 +615,6 @@ namespace Rendario.Common.Pyramid
 					bool enableLoResFallback)
 		{
 			bool paintedWithNodeInCache = false;
-			bool success = false;
 
 			ImageCacheState state = imageProvider.CheckImage(level, column, row);
 			// Tiles whose level has no stored images are treated as painted, and this tile is not
@@ -645,10 +640,10 @@ namespace Rendario.Common.Pyramid
 				matrix.Dispose();
 
 				PointF[] visibleScreenPoints = new PointF[4];
-				visibleScreenPoints[0] = new PointF((float)gfx.VisibleClipBounds.X, (float)gfx.VisibleClipBounds.Y);
-				visibleScreenPoints[1] = new PointF((float)gfx.VisibleClipBounds.Right, (float)gfx.VisibleClipBounds.Y);
-				visibleScreenPoints[2] = new PointF((float)gfx.VisibleClipBounds.Right, (float)gfx.VisibleClipBounds.Bottom);
-				visibleScreenPoints[3] = new PointF((float)gfx.VisibleClipBounds.X, (float)gfx.VisibleClipBounds.Bottom);
+				visibleScreenPoints[0] = new PointF(gfx.VisibleClipBounds.X, gfx.VisibleClipBounds.Y);
+				visibleScreenPoints[1] = new PointF(gfx.VisibleClipBounds.Right, gfx.VisibleClipBounds.Y);
+				visibleScreenPoints[2] = new PointF(gfx.VisibleClipBounds.Right, gfx.VisibleClipBounds.Bottom);
+				visibleScreenPoints[3] = new PointF(gfx.VisibleClipBounds.X, gfx.VisibleClipBounds.Bottom);
 
 				bool intersects = Utilities.ArePolygonsIntersecting(tileActualScreenPoints, visibleScreenPoints);
 
@@ -737,13 +732,11 @@ namespace Rendario.Common.Pyramid
 				paintedWithNodeInCache = true;
 			} // if node visible else
 
-			return (paintedWithNodeInCache || success);
+			return paintedWithNodeInCache;
 		} // Paint
 
 		private void PaintRegion(Rectangle srcRect, Rectangle intersection, PointF[] destPoints, Graphics gfx, ImageAttributes imageAttributes, Image image)
 		{
-			DateTime startTime = DateTime.Now;
-
 			PointF[] intersectionPoints = { new PointF(intersection.X, intersection.Y),
 							new PointF(intersection.Right, intersection.Bottom) };
 
@@ -772,8 +765,6 @@ namespace Rendario.Common.Pyramid
 				gfx.DrawImage(image, drawingPoints, intersectionPreTransformed, GraphicsUnit.Pixel, imageAttributes);
 			else
 				gfx.DrawImage(image, drawingPoints, intersectionPreTransformed, GraphicsUnit.Pixel);
-
-			TimeSpan delta = DateTime.Now - startTime;
 		} // PaintRegion
 
 		public void Read(Bitmap targetImage)
