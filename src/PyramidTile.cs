@@ -452,38 +452,38 @@ namespace Rendario.Common.Pyramid
 						{
 							BitmapSource sourceImageBitmapSource = Utilities.GetBitmapSource(sourceImageBitmap);
 
-							CroppedBitmap cb = new CroppedBitmap(sourceImageBitmapSource,
+							CroppedBitmap croppedBitmap = new CroppedBitmap(sourceImageBitmapSource,
 								new Int32Rect(intersection.X, intersection.Y, intersection.Width, intersection.Height));
 
 							// The tiny epsilon keeps truncation in the transform from yielding one
 							// pixel fewer than destinationRect.
-							double scaleX = (destinationRect.Width + 0.000001) / cb.PixelWidth;
-							double scaleY = (destinationRect.Height + 0.000001) / cb.PixelHeight;
+							double scaleX = (destinationRect.Width + 0.000001) / croppedBitmap.PixelWidth;
+							double scaleY = (destinationRect.Height + 0.000001) / croppedBitmap.PixelHeight;
 
-							System.Windows.Media.Transform matrix = new System.Windows.Media.ScaleTransform(scaleX, scaleY);
-							TransformedBitmap t = new TransformedBitmap(cb, matrix);
+							System.Windows.Media.Transform scaleTransform = new System.Windows.Media.ScaleTransform(scaleX, scaleY);
+							TransformedBitmap scaledBitmap = new TransformedBitmap(croppedBitmap, scaleTransform);
 
 							PixelFormat outputPixelFormat = output.Format;
-							BitmapSource B;
+							BitmapSource convertedBitmap;
 
-							if (outputPixelFormat == t.Format)
+							if (outputPixelFormat == scaledBitmap.Format)
 							{
-								B = t;
+								convertedBitmap = scaledBitmap;
 							}
 							else
 							{
-								B = new FormatConvertedBitmap(t, outputPixelFormat, null, 0);
+								convertedBitmap = new FormatConvertedBitmap(scaledBitmap, outputPixelFormat, null, 0);
 							} // if
 
 							// The stride assumes a whole number of bytes per pixel. Formats below
 							// 8 bits per pixel give a stride of 0.
-							var outputBitmapStride = B.PixelWidth * (B.Format.BitsPerPixel / 8);
-							byte[] bitmapPixels = new byte[outputBitmapStride * B.PixelHeight];
-							B.CopyPixels(bitmapPixels, outputBitmapStride, 0);
+							var outputBitmapStride = convertedBitmap.PixelWidth * (convertedBitmap.Format.BitsPerPixel / 8);
+							byte[] bitmapPixels = new byte[outputBitmapStride * convertedBitmap.PixelHeight];
+							convertedBitmap.CopyPixels(bitmapPixels, outputBitmapStride, 0);
 
 							// The written size comes from the scaled bitmap, not from
 							// destinationRect, so the buffer length and the rectangle agree.
-							output.WritePixels(new Int32Rect(destinationRect.X, destinationRect.Y, t.PixelWidth, t.PixelHeight),
+							output.WritePixels(new Int32Rect(destinationRect.X, destinationRect.Y, scaledBitmap.PixelWidth, scaledBitmap.PixelHeight),
 								bitmapPixels, outputBitmapStride, 0);
 						} // lock
 					} // using sourceImageRef
@@ -544,12 +544,12 @@ namespace Rendario.Common.Pyramid
 								outputBitmapSource = new FormatConvertedBitmap(sourceImageBitmapSource, outputPixelFormat, null, 0);
 							} // if
 
-							CroppedBitmap cb = new CroppedBitmap(outputBitmapSource,
+							CroppedBitmap croppedBitmap = new CroppedBitmap(outputBitmapSource,
 								new Int32Rect(intersection.X, intersection.Y, intersection.Width, intersection.Height));
 
-							var outputBitmapStride = cb.PixelWidth * (outputBitmapSource.Format.BitsPerPixel / 8);
-							byte[] bitmapPixels = new byte[outputBitmapStride * cb.PixelHeight];
-							cb.CopyPixels(bitmapPixels, outputBitmapStride, 0);
+							var outputBitmapStride = croppedBitmap.PixelWidth * (outputBitmapSource.Format.BitsPerPixel / 8);
+							byte[] bitmapPixels = new byte[outputBitmapStride * croppedBitmap.PixelHeight];
+							croppedBitmap.CopyPixels(bitmapPixels, outputBitmapStride, 0);
 
 							output.WritePixels(new Int32Rect(intersectionAdj.X, intersectionAdj.Y, intersection.Width, intersection.Height),
 								bitmapPixels, outputBitmapStride, 0);
@@ -670,9 +670,9 @@ namespace Rendario.Common.Pyramid
 					{
 						Debug.WriteLine("LowRes Level: " + level + " Column: " + column + " Row: " + row);
 
-						using (Reference<Bitmap> imagRef = imageProvider.GetImage(level, column, row))
+						using (Reference<Bitmap> imageRef = imageProvider.GetImage(level, column, row))
 						{
-							Bitmap image = imagRef.Resource;
+							Bitmap image = imageRef.Resource;
 
 							lock (image)
 							{
@@ -681,7 +681,7 @@ namespace Rendario.Common.Pyramid
 									// first paint outside highres tiles not painted.
 									for (int i = initialCountOfRegionsNotPainted; i < regionsNotPainted.Count; ++i)
 									{
-										PaintRegion(srcRect, regionsNotPainted[i], destPoints, gfx, imageAttributes, imagRef.Resource);
+										PaintRegion(srcRect, regionsNotPainted[i], destPoints, gfx, imageAttributes, imageRef.Resource);
 									}
 
 									// The fallback covered these regions, so they are removed.
@@ -691,10 +691,10 @@ namespace Rendario.Common.Pyramid
 								}
 								else
 								{
-									PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, imagRef.Resource);
+									PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, imageRef.Resource);
 								} // if
 							} // lock
-						} // using imagRef
+						} // using imageRef
 					}
 					else if (optimalLevel == level && state == ImageCacheState.NotCached)
 					{
@@ -714,15 +714,15 @@ namespace Rendario.Common.Pyramid
 				}
 				else if (optimalLevel == level) // if the fallback is disabled or has been completed successfully
 				{
-					using (Reference<Bitmap> imagRef = imageProvider.GetImage(level, column, row))
+					using (Reference<Bitmap> imageRef = imageProvider.GetImage(level, column, row))
 					{
-						Bitmap image = imagRef.Resource;
+						Bitmap image = imageRef.Resource;
 
 						lock (image)
 						{
-							PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, imagRef.Resource);
+							PaintRegion(srcRect, intersection, destPoints, gfx, imageAttributes, imageRef.Resource);
 						} // lock
-					} // using imgRef
+					} // using imageRef
 
 					paintedWithNodeInCache = true;
 				} // if 
@@ -772,9 +772,9 @@ namespace Rendario.Common.Pyramid
 			ImageCacheState state = imageProvider.CheckImage(level, column, row);
 			if (state != ImageCacheState.NotInCachePyramidLevel)
 			{
-				using (Reference<Bitmap> imagRef = imageProvider.GetImage(level, column, row))
+				using (Reference<Bitmap> imageRef = imageProvider.GetImage(level, column, row))
 				{
-					Bitmap image = imagRef.Resource;
+					Bitmap image = imageRef.Resource;
 
 					BitmapData bd;
 					BitmapSource source;
@@ -809,7 +809,7 @@ namespace Rendario.Common.Pyramid
 							targetImage.UnlockBits(targetBitmapData);
 						} // finally
 					} // lock
-				} // using imgRef
+				} // using imageRef
 			} // if (state)
 		} // Read
 
@@ -830,9 +830,9 @@ namespace Rendario.Common.Pyramid
 			}
 			else
 			{
-				using (Reference<Bitmap> imagRef = imageProvider.GetImage(level, column, row))
+				using (Reference<Bitmap> imageRef = imageProvider.GetImage(level, column, row))
 				{
-					Bitmap image = imagRef.Resource;
+					Bitmap image = imageRef.Resource;
 
 					BitmapData bd;
 					BitmapSource source;
@@ -874,7 +874,7 @@ namespace Rendario.Common.Pyramid
 							targetImage.UnlockBits(targetBitmapData);
 						} // finally
 					} // lock
-				} // using imgRef
+				} // using imageRef
 			} // if (state)
 		} // Read
 
