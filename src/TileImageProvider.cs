@@ -6,7 +6,6 @@ namespace Rendario.Common.Pyramid
 	using System.Windows;
 	using System.Windows.Media;
 	using System.Windows.Media.Imaging;
-	using System.Windows.Media.Effects;
 	using System.Threading;
 	using System.Drawing;
 	using System.Drawing.Imaging;
@@ -16,11 +15,10 @@ namespace Rendario.Common.Pyramid
 	using Rendario.Logging;
 	using Rendario.Common.Cache;
 	using BitmapCache = Rendario.Common.Cache.BitmapCache;
-	using System.Xml.Schema;
 	using System.ComponentModel;
 	using PixelFormat = System.Drawing.Imaging.PixelFormat;
 
-	public class TileImageProvider : Rendario.Common.Pyramid.ITileImageProvider, IDisposable
+	public class TileImageProvider : ITileImageProvider, IDisposable
 	{
 		/// <summary>
 		/// The default cache budget is 100 &lt;&lt; 20 = 104,857,600 bytes.
@@ -465,9 +463,7 @@ namespace Rendario.Common.Pyramid
 
 		public virtual System.Drawing.Bitmap CreateImage(System.Drawing.Size size)
 		{
-			System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(size.Width, size.Height, this.Format);
-
-			return bitmap;
+			return new System.Drawing.Bitmap(size.Width, size.Height, this.Format);
 		}
 
 		public virtual BitmapSource ConvertDrawnImageToOwnFormat(BitmapSource sourceImage)
